@@ -1,0 +1,601 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using System.Windows.Media;
+using System.Windows.Media.Media3D;
+
+using HalconDotNet;
+
+using Cytatec.Algorithms;
+using Cytatec.Algorithms.Halcon;
+using Cytatec.Algorithms.Imaging;
+using Cytatec.Algorithms.Media3D;
+using Cytatec.Common;
+using Cytatec.Common.Utils;
+using Cytatec.Common.Windows.Forms.Rendering;
+using Cytatec.GraphicsProcessing;
+using Cytatec.GraphicsProcessing.Geometry;
+using Cytatec.GraphicsProcessing.Imaging;
+using Cytatec.GraphicsProcessing.Library;
+using Cytatec.GraphicsProcessing.Utils;
+using Cytatec.Imaging.Rendering;
+
+using Color = System.Drawing.Color;
+
+namespace Cytatec.ZLocator
+{
+	[AlgorithmDescription("ZLocBGA", "BGA ZLocator", typeof(ISlicerData), isCustomized: true, 1, 2, 0, 1, DevelopmentStage.Approved)]
+	public class ZLocBGA_1_0 : AlgorithmBase<ISlicerData, ZLocBGATuningParameters_1_0>, ISlicerAlgorithmEx, ISlicerAlgorithm, IAlgorithm<ISlicerData>, IAlgorithm, ITuningStepOwner, IDisposable
+	{
+		private HObject[] BallSliceRegions;
+
+		private HObject[] rois;
+
+		private Cytatec.GraphicsProcessing.Geometry.PointD[] centersXY;
+
+		private int zStart = -1;
+		private int zEnd = -1;
+
+		private int offset = -1;
+
+		public ZLocBGA_1_0()
+		{
+
+		}
+
+		protected override IList<TuningStep> GetTuningSteps()
+		{
+			return new TuningStep[2]
+			{
+				new MultiFrameTuningStep(this, "Find Anchor Slice", new TuningParameter[] {
+					base.TuningParameters.BallDil,
+					base.TuningParameters.BallMinCircularity,
+					base.TuningParameters.BallMinArea,
+					base.TuningParameters.BallOpening,
+					base.TuningParameters.RemoveTouchingROI,
+					base.TuningParameters.BallThresh,
+					base.TuningParameters.BallFilter,
+					base.TuningParameters.JointSize,
+					base.TuningParameters.ToleranceNumSlicesFindAnchor,
+					base.TuningParameters.ApproxPinCenter
+
+				}, new Func<Frame, IRenderingItem[]>(GetFindAnchorOverlay)),
+
+				new TuningStep(this, "Warpage compensation", new TuningParameter[3] {
+
+					base.TuningParameters.WarpageFlexibility,
+					base.TuningParameters.WarpageMode,
+					base.TuningParameters.WarpageCompensationEnabled }, new TuningOverlaysGenerator(() => EmptyOverlays))
+			};
+		}
+
+		public IRenderingItem[] GetFindAnchorOverlay(Frame f)
+		{
+			List<IRenderingItem> list = new List<IRenderingItem>();
+
+			if (zStart != -1 && zEnd != -1)
+			{
+				// Converts the frame's physical CenterZ back to a slice index. It is the inverse
+				// of the CenterZ formula in ExecuteCore, shifted by ZSize - 1.
+				int sliceAt = (int)(base.ExchangeData.Volume.ZSize + f.Infos.CenterZ / base.ExchangeData.Volume.VoxelSize.Z - ((double)base.ExchangeData.Volume.ZSize - 1.0) / 2.0 - 1.0);
+
+				if (sliceAt >= zStart && sliceAt < zEnd && f.Infos.Items.Count == 6)
+				{
+					foreach (HObject roi in rois)
+					{
+						list.Add(new PathOutlineMarker(roi.ToGraphicsPath(), Color.Red));
+					}
+
+					if (BallSliceRegions != null && BallSliceRegions.Length != 0)
+					{
+						list.Add(new PathOutlineMarker(BallSliceRegions[sliceAt - zStart].ToGraphicsPath(), Color.GreenYellow));
+					}
+
+					int yHeight = base.ExchangeData.Volume.YSize;
+
+					foreach (PointD p in centersXY)
+					{
+						// Stored centers use Y flipped (yHeight - 1 - row), so flip back to image
+						// rows before drawing.
+						list.Add(new CrossMarker(10, new PointF((float)p.X, (float)(yHeight - 1.0 - p.Y)), 1, Color.GreenYellow));
+					}
+
+					if (sliceAt == offset)
+					{
+						Font font = new Font(Control.DefaultFont.FontFamily, 36f);
+						list.Add(new TextMarker($"{ "Most Centered Slice" }", new PointF(15f, 30f), font, Color.Green));
+					}
+
+					if (sliceAt == (int)((double)base.ExchangeData.Volume.ZSize / 2.0 - base.ExchangeData.Reference.Distance / base.ExchangeData.Volume.VoxelSize.Z) - TuningParameters.ApproxPinCenter.Value)
+					{
+						var font = new Font(Control.DefaultFont.FontFamily, 36f);
+						list.Add(new TextMarker($"{ "System/User Reference Slice" }", new PointF(15f, 80f), font, Color.Green));
+					}
+
+				}
+
+			}
+
+			return list.ToArray();
+		}
+
+		protected override void CleanUp()
+		{
+
+		}
+
+		protected override void ExecuteCore()
+		{
+			if (base.ExchangeData.Volume == null)
+			{
+				throw new ArgumentException("no volume bound to ZLocator");
+			}
+
+			// Starting guess for the anchor slice: the volume middle minus the reference distance
+			// in slices, minus the ApproxPinCenter shift. GetFindAnchorOverlay repeats this
+			// formula to label the reference slice, so keep both in step.
+			offset = (int)((double)base.ExchangeData.Volume.ZSize / 2.0 - base.ExchangeData.Reference.Distance / base.ExchangeData.Volume.VoxelSize.Z) - base.TuningParameters.ApproxPinCenter.Value;
+
+			FindZMapData(offset, out double[] centersZ, out int bestZOffs);
+
+			// From here offset holds the median ball slice, which is what the "Most Centered
+			// Slice" label compares against.
+			offset = bestZOffs;
+
+			Frame frame = null;
+			if (!base.TuningParameters.WarpageCompensationEnabled.Value)
+			{
+				frame = base.ExchangeData.Volume.GetSlices(new Rect3D(0.0, 0.0, offset, base.ExchangeData.Volume.XSize, base.ExchangeData.Volume.YSize, 1.0), Quaternion.Identity, CancellationToken.None).FirstOrDefault();
+			}
+			else
+			{
+				base.TuningParameters.WarpageMode.ValidationResult = new TuningParameter.Validation(TuningParameter.Validation.HighlightMode.Nothing, null);
+				PolynomFit<PointD> zmap = null;
+				if (base.TuningParameters.WarpageMode.Value == "PolynomialSecondDegree")
+				{
+					if (base.ExchangeData.InspectionItems.Count() >= 6)
+					{
+						// Second-degree surface with 6 terms: x², y², xy, x, y and 1. At least 6
+						// joints are needed to determine it.
+						zmap = new PolynomFit<PointD>(centersXY, centersZ, (PointD p) => p.X * p.X, (PointD p) => p.Y * p.Y, (PointD p) => p.X * p.Y, (PointD p) => p.X, (PointD p) => p.Y, (PointD p) => 1.0);
+					}
+					else
+					{
+						base.TuningParameters.WarpageMode.ValidationResult = new TuningParameter.Validation(TuningParameter.Validation.HighlightMode.Error, "A minimum number of 6 joints is required!");
+					}
+				}
+				// Falls back to a plane (x, y, 1) when second degree was not chosen or too few
+				// joints exist. With fewer than 3 joints only a validation error is set; the fit
+				// is still attempted.
+				if (zmap == null)
+				{
+					if (base.ExchangeData.InspectionItems.Count() < 3)
+					{
+						base.TuningParameters.WarpageMode.ValidationResult = new TuningParameter.Validation(TuningParameter.Validation.HighlightMode.Error, "A minimum number of 3 joints is required!");
+					}
+
+					zmap = new PolynomFit<PointD>(centersXY, centersZ, (PointD p) => p.X, (PointD p) => p.Y, (PointD p) => 1.0);
+				}
+
+				try
+				{
+					zmap.Solve();
+
+				}
+				catch (Exception)
+				{
+					// If solving fails, zmap stays null and every tile falls back to the anchor
+					// slice offset, giving a flat slice.
+					zmap = null;
+				}
+				// At least a 2x2 tile grid; each tile takes the fitted Z at its center.
+				int num2 = Math.Max(2, base.TuningParameters.WarpageFlexibility.Value);
+				frame = GetDewarpedFrame(num2, num2, (System.Windows.Point p) => (int)Math.Round(zmap?.ComputeValue(new PointD(p.X, p.Y)) ?? (double)offset));
+			}
+
+			// Physical Z of the anchor slice with the volume center as 0 and the sign inverted.
+			// Example: ZSize 101, offset 40, voxel Z 0.01 gives -(40 - 50) * 0.01 = 0.1.
+			frame.Infos.CenterZ = -((double)offset - ((double)base.ExchangeData.Volume.ZSize - 1.0) / 2.0) * base.ExchangeData.Volume.VoxelSize.Z;
+
+			AddVOI(centersXY, centersZ);
+			base.ExchangeData.OnSliceReady(frame);
+		}
+
+		private void AddVOI(PointD[] centersXY, double[] centersZ)
+		{
+			if (base.ExchangeData?.Volume == null)
+			{
+				return;
+			}
+			Matrix3D mat = base.ExchangeData.Volume.Matrix;
+			// VoiV is in voxel coordinates. The inverted volume matrix maps its corners into the
+			// space used by UpdateVOI.
+			mat.Invert();
+			// Joints are matched by index, so all three counts must agree or no VOI is updated.
+			if (centersZ.Length == centersXY.Length && centersXY.Length == base.ExchangeData.InspectionItems.Count())
+			{
+				for (int i = 0; i < base.ExchangeData.InspectionItems.Count(); i++)
+				{
+					if (base.ExchangeData.InspectionItems.ElementAt(i) is VolumeInspectionItem volumeInspectionItem)
+					{
+						Rect3D voiV = volumeInspectionItem.VoiV;
+						if (voiV.SizeZ == 0.0)
+						{
+							// An unset Z depth becomes the mean XY size of the joint converted
+							// into slices.
+							voiV.SizeZ = (volumeInspectionItem.Voi.SizeX + volumeInspectionItem.Voi.SizeY) / 2.0 / base.ExchangeData.Volume.VoxelSize.Z;
+						}
+						voiV.Z = centersZ[i] - voiV.SizeZ / 2.0;
+						voiV.Y = centersXY[i].Y - voiV.SizeY / 2.0;
+						voiV.X = centersXY[i].X - voiV.SizeX / 2.0;
+						Point3D[] corners = Rect3DUtils.GetCorners(voiV);
+						mat.Transform(corners);
+						Rect3D voi = Rect3DUtils.CreateEnclosing(corners);
+						ZFiducialInspectionItem.UpdateVOI(volumeInspectionItem, voi);
+					}
+				}
+			}
+		}
+
+		protected void FindBall(double r1, double c1, double r2, double c2, HObject roi, HObject Image, out HObject ball, out HObject localImg)
+		{
+			HObject ho_ImageReduced = null;
+			HObject ho_ImageMean = null;
+			HOperatorSet.GenEmptyObj(out localImg);
+
+			HOperatorSet.GenEmptyObj(out ball);
+
+			HOperatorSet.GenEmptyObj(out ho_ImageReduced);
+			HOperatorSet.GenEmptyObj(out ho_ImageMean);
+
+			if (r1 < r2 && c1 < c2)
+			{
+				ho_ImageReduced.Dispose();
+				HOperatorSet.ReduceDomain(Image, roi, out ho_ImageReduced);
+				// CropDomain yields an image whose origin is the ROI corner. MoveRegion below
+				// shifts the result back by (r1, c1).
+				HOperatorSet.CropDomain(ho_ImageReduced, out localImg);
+
+				// BallThresh is a fraction of the 16-bit range; for example 0.3 gives about 19660
+				// gray levels. Balls are dark, so both branches select the dark pixels.
+				double t = 65535.0 * base.TuningParameters.BallThresh.Value;
+				ho_ImageReduced.Dispose();
+
+				if (base.TuningParameters.BallFilter.Value > base.TuningParameters.BallFilter.MinValue)
+				{
+					ho_ImageMean.Dispose();
+					HOperatorSet.MeanImage(localImg, out ho_ImageMean, (double)base.TuningParameters.BallFilter.Value, (double)base.TuningParameters.BallFilter.Value);
+
+					HOperatorSet.DynThreshold(localImg, ho_ImageMean, out ho_ImageReduced, t, "dark");
+				}
+				else
+				{
+					HOperatorSet.Threshold(localImg, out ho_ImageReduced, 0, t);
+				}
+				HOperatorSet.FillUp(ho_ImageReduced, out ball);
+				HOperatorSet.MoveRegion(ball, out ball, r1, c1);
+
+				if (base.TuningParameters.RemoveTouchingROI.Value)
+				{
+					HOperatorSet.Boundary(roi, out HObject ho_RoiBoundary, "inner");
+					HOperatorSet.Connection(ball, out HObject ho_ConnectedRegions);
+					HOperatorSet.GenEmptyObj(out HObject ho_disturbingRegions);
+					for (int j = 1; j <= ho_ConnectedRegions.CountObj(); j++)
+					{
+						// A component counts as touching when it shares more than one pixel with
+						// the inner ROI boundary; such components are removed.
+						HOperatorSet.Intersection(ho_ConnectedRegions[j], ho_RoiBoundary, out HObject ho_IR);
+						HOperatorSet.AreaCenter(ho_IR, out HTuple hv_B, out HTuple hv_C, out HTuple hv_Holes);
+						if (hv_B.Length > 0 && hv_B.D > 1.0)
+						{
+							HOperatorSet.ConcatObj(ho_disturbingRegions, ho_ConnectedRegions[j], out ho_disturbingRegions);
+						}
+					}
+					HOperatorSet.Union1(ho_disturbingRegions, out ho_disturbingRegions);
+					HOperatorSet.Difference(ball, ho_disturbingRegions, out ball);
+				}
+
+				if (base.TuningParameters.BallOpening.Value > 0)
+				{
+					ho_ImageReduced.Dispose();
+					ho_ImageReduced = ball.CopyObj(1, -1);
+					ball.Dispose();
+					HOperatorSet.OpeningCircle(ho_ImageReduced, out ball, (double)base.TuningParameters.BallOpening.Value);
+				}
+				ho_ImageReduced.Dispose();
+				HOperatorSet.Connection(ball, out ho_ImageReduced);
+				if (base.TuningParameters.BallMinArea.Value > 0 || base.TuningParameters.BallMinCircularity.Value > 0.0)
+				{
+					// The area limits scale with the first joint's ROI size. BallMinArea is a
+					// percent of size², and the upper limit is 4 * size². With an empty item list,
+					// ElementAt throws.
+					double num = (double)Math.Max(base.ExchangeData.InspectionItems.ElementAt(0).ROI.Bounds.Width, base.ExchangeData.InspectionItems.ElementAt(0).ROI.Bounds.Height);
+					HOperatorSet.SelectShape(ho_ImageReduced, out ho_ImageReduced, new string[2]
+					{
+						"area",
+						"circularity"
+					}, "and", new double[2]
+					{
+						base.TuningParameters.BallMinArea.Value * num * num / 100.0,
+						base.TuningParameters.BallMinCircularity.Value
+					}, new double[2]
+					{
+						4.0 * num * num,
+						1.0
+					});
+				}
+				ball.Dispose();
+				// Only the largest component is kept as the ball.
+				HOperatorSet.SelectShapeStd(ho_ImageReduced, out ball, "max_area", 100);
+				if (base.TuningParameters.BallDil.Value > 0.0)
+				{
+					ho_ImageReduced.Dispose();
+					HOperatorSet.DilationCircle(ball, out ho_ImageReduced, (double)base.TuningParameters.BallDil.Value);
+					ball.Dispose();
+					ball = ho_ImageReduced.CopyObj(1, 1);
+				}
+				ho_ImageReduced.Dispose();
+				// Clip the dilated ball back to the ROI and again keep the largest piece.
+				HOperatorSet.Intersection(roi, ball, out ho_ImageReduced);
+				HOperatorSet.Connection(ho_ImageReduced, out ho_ImageMean);
+				ball.Dispose();
+				HOperatorSet.SelectShapeStd(ho_ImageMean, out ball, "max_area", 100);
+			}
+
+			ho_ImageReduced.Dispose();
+			ho_ImageMean.Dispose();
+		}
+
+		private Frame GetDewarpedFrame(int rows, int cols, Func<System.Windows.Point, int> zmap)
+		{
+			// Despite the names, voiH divides XSize by cols and voiW divides YSize by rows. rows
+			// and cols are then recomputed from the integer tile sizes so that the leftover pixels
+			// go into the last tile.
+			int voiH = base.ExchangeData.Volume.XSize / cols;
+			int voiW = base.ExchangeData.Volume.YSize / rows;
+			rows = base.ExchangeData.Volume.XSize / voiH;
+			cols = base.ExchangeData.Volume.YSize / voiW;
+			Frame frame = null;
+
+			List<ValueTuple<CRegion, int>> roiList = new List<ValueTuple<CRegion, int>>();
+			for (int rCount = 0; rCount < cols; rCount++)
+			{
+				for (int cCount = 0; cCount < rows; cCount++)
+				{
+					CRegion roi = new CRegion(rCount * voiH, cCount * voiW, (rCount == cols - 1) ? (voiH + base.ExchangeData.Volume.XSize % cols) : voiH, (cCount == rows - 1) ? (voiW + base.ExchangeData.Volume.YSize % rows) : voiW);
+					// Tile center is passed with Y flipped to match the flipped coordinates the
+					// fit was built from.
+					int zOfs = zmap(new System.Windows.Point(roi.Center.X, base.ExchangeData.Volume.YSize - 1 - roi.Center.Y));
+					roiList.Add(new ValueTuple<CRegion, int>(roi, zOfs));
+				}
+			}
+
+			// Tiles are grouped by target slice so each slice is read once. Keys are clamped to
+			// the volume's Z range.
+			foreach (var roigrp in from r in roiList
+									group r by r.Item2)
+			{
+				using (Frame f = base.ExchangeData.Volume.GetSlices(new System.Windows.Media.Media3D.Rect3D(0.0, 0.0, Math.Min(base.ExchangeData.Volume.ZSize - 1, Math.Max(0, roigrp.Key)), base.ExchangeData.Volume.XSize, base.ExchangeData.Volume.YSize, 1.0), Quaternion.Identity, CancellationToken.None).FirstOrDefault())
+				{
+					foreach (CRegion r2 in roigrp.Select((ValueTuple<CRegion, int> r) => r.Item1))
+					{
+						if (frame == null && f != null)
+						{
+							// The output frame is a copy of the first slice read, including its
+							// Infos. Every tile is then overwritten.
+							frame = Frame.CreateFromCommonImage(f.CreateNew(), isStolenBuf: false);
+							frame.Infos.CopyFrom(f.Infos);
+						}
+						ICommonImage image2 = f?.CreateROI(r2);
+						ICommonImage commonImage = frame?.CreateROI(r2);
+						if (base.TuningParameters.WarpageDebug.Value)
+						{
+							// Debug mode fills each tile with its slice index instead of image
+							// data, to show the warp map.
+							commonImage.Set(roigrp.Key);
+						}
+						else if (image2 != null && commonImage != null)
+						{
+							image2.Copy(commonImage);
+						}
+						else if (commonImage != null)
+						{
+							commonImage.SetZero();
+						}
+					}
+				}
+			}
+			return frame;
+		}
+
+		private Contour WidenContour(IFrameInspectionItem item, double factor)
+		{
+			Matrix m = default(Matrix);
+			m.ScaleAtPrepend(factor, factor, item.Location.X, item.Location.Y);
+			return new PolygoneContour(item.ROI.Select((Cytatec.GraphicsProcessing.Geometry.PointD p) => m.Transform(new System.Windows.Point(p.X, p.Y))));
+		}
+
+		private void FindZMapData(int startSliceIndex, out double[] centersZ, out int bestZMatch)
+		{
+			bestZMatch = startSliceIndex;
+			int num = base.TuningParameters.ToleranceNumSlicesFindAnchor.Value;
+			zStart = bestZMatch - num;
+			zEnd = bestZMatch + num;
+			HObject hObject = null;
+			HObject hObject2 = null;
+
+			try
+			{
+				HOperatorSet.GenEmptyRegion(out hObject2);
+				int num2 = base.ExchangeData.InspectionItems.Count();
+				rois = new HObject[num2];
+				HTuple[] array = new HTuple[num2];
+				HTuple[] array2 = new HTuple[num2];
+				HTuple[] array3 = new HTuple[num2];
+				HTuple[] array4 = new HTuple[num2];
+				for (int i = 0; i < num2; i++)
+				{
+					IFrameInspectionItem frameInspectionItem = base.ExchangeData.InspectionItems.ElementAt(i);
+					// Joint contours are scaled by JointSize about their location, then boxed. The
+					// search bounds are clamped to the image, but the ROI rectangle itself is not
+					// clamped.
+					System.Drawing.RectangleF rectangleF = RectTools.CreateEnclosing(WidenContour(frameInspectionItem, TuningParameters.JointSize.Value).Select((Cytatec.GraphicsProcessing.Geometry.PointD p) => new System.Drawing.PointF((float)p.X, (float)p.Y)).ToArray());
+					array[i] = (double)((rectangleF.Top >= 0f) ? rectangleF.Top : 0f);
+					array2[i] = (double)((rectangleF.Left >= 0f) ? rectangleF.Left : 0f);
+					array3[i] = (double)((rectangleF.Bottom < (float)base.ExchangeData.Volume.YSize) ? rectangleF.Bottom : ((float)base.ExchangeData.Volume.YSize - 1f));
+					array4[i] = (double)((rectangleF.Right < (float)base.ExchangeData.Volume.XSize) ? rectangleF.Right : ((float)base.ExchangeData.Volume.XSize - 1f));
+					HOperatorSet.GenRectangle1(out HObject hObject3, rectangleF.Top, rectangleF.Left, rectangleF.Bottom, rectangleF.Right);
+					rois[i] = hObject3.CopyObj(1, -1);
+					HOperatorSet.Union2(hObject2, hObject3, out HObject out4);
+					hObject2.Dispose();
+					hObject2 = out4;
+					hObject3.Dispose();
+				}
+				List<int>[] array5 = new List<int>[num2];
+				List<int>[] array6 = new List<int>[num2];
+				List<int>[] array7 = new List<int>[num2];
+				for (int j = 0; j < num2; j++)
+				{
+					array5[j] = new List<int>();
+					array6[j] = new List<int>();
+					array7[j] = new List<int>();
+				}
+				// Searches slices within ±ToleranceNumSlicesFindAnchor of the start. Slices
+				// outside the volume are skipped but keep an empty region so the indexing stays
+				// aligned.
+				BallSliceRegions = new HObject[zEnd - zStart];
+				for (int k = zStart; k < zEnd; k++)
+				{
+					HOperatorSet.GenEmptyObj(out BallSliceRegions[k - zStart]);
+					base.ExchangeData.CancellationToken.ThrowIfCancellationRequested();
+					if (0 <= k && k < base.ExchangeData.Volume.ZSize)
+					{
+						using (Frame frame = base.ExchangeData.Volume.GetSlices(new Rect3D(0.0, 0.0, k, base.ExchangeData.Volume.XSize, base.ExchangeData.Volume.YSize, 1.0), Quaternion.Identity, base.ExchangeData.CancellationToken).FirstOrDefault())
+						{
+							if (frame != null)
+							{
+								hObject = frame.ToHObject(copyData: false);
+								for (int l = 0; l < num2; l++)
+								{
+									FindBall(array[l], array2[l], array3[l], array4[l], rois[l], hObject, out HObject ball, out HObject localImg);
+									HOperatorSet.GetRegionPoints(ball, out HTuple GRow, out HTuple GColumn);
+									// Counts a slice for a joint only when the ball has points;
+									// that slice index is recorded once per hit.
+									if (GRow.Length > 0 && GRow.D > 0.0)
+									{
+										array5[l].AddRange(GColumn.ToIArr());
+										array6[l].AddRange(GRow.ToIArr());
+										array7[l].Add(k);
+										HOperatorSet.ConcatObj(BallSliceRegions[k - zStart], ball, out BallSliceRegions[k - zStart]);
+									}
+								}
+								if (hObject != null)
+								{
+									hObject.Dispose();
+								}
+							}
+						}
+					}
+				}
+				centersXY = new Cytatec.GraphicsProcessing.Geometry.PointD[num2];
+				centersZ = new double[num2];
+				int yHeight = base.ExchangeData.Volume.YSize;
+				for (int m = 0; m < num2; m++)
+				{
+					if (array5[m].Count > 0)
+					{
+						array5[m].Sort();
+
+						// The median column and median row are taken separately; both use the X
+						// count, since the two lists grow together. The median hit slice becomes
+						// the joint's Z.
+						centersXY[m].X = array5[m].ElementAt(array5[m].Count / 2);
+						array6[m].Sort();
+						centersXY[m].Y = yHeight - 1 - array6[m].ElementAt(array5[m].Count / 2);
+
+						centersZ[m] = array7[m].ElementAt(array7[m].Count / 2);
+
+
+					}
+					else
+					{
+						System.Windows.Rect bounds = base.ExchangeData.InspectionItems.ElementAt(m).ROI.Bounds;
+						centersXY[m].X = bounds.Left + bounds.Width / 2.0;
+						centersXY[m].Y = (double)yHeight - 1.0 - (bounds.Top + bounds.Height / 2.0);
+
+						// -1 marks a joint whose ball was never found. Its XY falls back to the
+						// ROI center.
+						centersZ[m] = -1.0;
+					}
+				}
+
+				List<double> list2 = centersZ.ToList();
+				list2.RemoveAll(delegate (double z)
+				{
+					return z == -1.0;
+				});
+				if (list2.Count > 0)
+				{
+					list2.Sort();
+					// The anchor is the median Z over joints that were found.
+					bestZMatch = (int)list2.ElementAt(list2.Count / 2);
+					double num3 = 0.0;
+					if (base.ExchangeData.Volume.XSize > base.ExchangeData.Volume.YSize)
+					{
+						num3 = (double)base.ExchangeData.Volume.XSize * base.ExchangeData.Volume.VoxelSize.X / 2.0;
+					}
+					else
+					{
+						num3 = (double)base.ExchangeData.Volume.YSize * base.ExchangeData.Volume.VoxelSize.Y / 2.0;
+					}
+					// Allowed deviation from the anchor in slices: half the larger lateral extent
+					// times tan(2°). Example: 20 mm half-width and 0.01 mm voxels give round(20 *
+					// 0.0349 / 0.01) = 70. Outliers and missing joints are snapped to the anchor.
+					double num4 = Math.Round(num3 * Math.Tan(0.034906585039886591) / base.ExchangeData.Volume.VoxelSize.Z);
+					for (int n = 0; n < num2; n++)
+					{
+						if (Math.Abs(centersZ[n] - (double)bestZMatch) > num4 || centersZ[n] == -1.0)
+						{
+							centersZ[n] = bestZMatch;
+						}
+					}
+				}
+				else
+				{
+					// If no ball was found anywhere, all joints use the start slice.
+					for (int n = 0; n < num2; n++)
+					{
+						centersZ[n] = bestZMatch;
+					}
+				}
+			}
+			catch (HalconException ex)
+			{
+				throw new AlgException("Couldn't find anchor slice - " + ex.Message);
+			}
+			finally
+			{
+				if (hObject != null)
+				{
+					hObject.Dispose();
+				}
+				if (hObject2 != null)
+				{
+					hObject2.Dispose();
+				}
+			}
+		}
+
+		protected override void OnExchangeDataChanged()
+		{
+		}
+
+		public IRenderingItem[] GetSummaryTuningOverlays()
+		{
+			return new IRenderingItem[0];
+		}
+	}
+}
