@@ -79,8 +79,8 @@ namespace Cytatec.ZLocator
 			if (zStart != -1 && zEnd != -1)
 			{
 				// Converts the frame's physical CenterZ back to a slice index. It is the inverse
-				// of the CenterZ formula in ExecuteCore, shifted by ZSize - 1.
-				int sliceAt = (int)(base.ExchangeData.Volume.ZSize + f.Infos.CenterZ / base.ExchangeData.Volume.VoxelSize.Z - ((double)base.ExchangeData.Volume.ZSize - 1.0) / 2.0 - 1.0);
+				// of the CenterZ formula in ExecuteCore.
+				int sliceAt = (int)(base.ExchangeData.Volume.ZSize - f.Infos.CenterZ / base.ExchangeData.Volume.VoxelSize.Z - ((double)base.ExchangeData.Volume.ZSize - 1.0) / 2.0 - 1.0);
 
 				if (sliceAt >= zStart && sliceAt < zEnd && f.Infos.Items.Count == 6)
 				{
@@ -413,7 +413,7 @@ namespace Cytatec.ZLocator
 
 		private Contour WidenContour(IFrameInspectionItem item, double factor)
 		{
-			Matrix m = default(Matrix);
+			Matrix m = Matrix.Identity;
 			m.ScaleAtPrepend(factor, factor, item.Location.X, item.Location.Y);
 			return new PolygoneContour(item.ROI.Select((Cytatec.GraphicsProcessing.Geometry.PointD p) => m.Transform(new System.Windows.Point(p.X, p.Y))));
 		}
