@@ -16,7 +16,7 @@ namespace Cytatec.ZLocator.Example
 			return (ZLocBGA_1_0)Activator.CreateInstance(type);
 		}
 
-		public static int SliceOf(SlicerData data) => (int)Math.Round((BgaScan.ZSize - 1) / 2.0 - data.Slice.Infos.CenterZ / BgaScan.VoxelSize.Z);
+		private static int SliceOf(SlicerData data) => (int)Math.Round((BgaScan.ZSize - 1) / 2.0 - data.Slice.Infos.CenterZ / BgaScan.VoxelSize.Z);
 
 		private static string Describe(IRenderingItem item)
 		{
