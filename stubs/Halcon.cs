@@ -285,7 +285,7 @@ namespace HalconDotNet
 			{
 				throw new HalconException("SelectShape: unknown operation " + operation);
 			}
-			selectedRegions = new HObject(regions.Elems.Where(e => features.Select((f, i) => Feature(e, f) >= min[i] && Feature(e, f) <= max[i]).All(ok => ok)));
+			selectedRegions = new HObject(regions.Elems.Where(e => features.Select((f, i) => (value: Feature(e, f), i)).All(v => min[v.i] <= v.value && v.value <= max[v.i])));
 		}
 
 		public static void SelectShapeStd(HObject regions, out HObject selectedRegions, string shape, HTuple percent)
@@ -299,9 +299,9 @@ namespace HalconDotNet
 
 		public static void GetRegionPoints(HObject region, out HTuple rows, out HTuple columns)
 		{
-			HElem all = new HElem(All(region));
-			rows = new HTuple(all.Sorted.Select(p => (double)p.R));
-			columns = new HTuple(all.Sorted.Select(p => (double)p.C));
+			var points = new HElem(All(region)).Sorted.ToList();
+			rows = new HTuple(points.Select(p => (double)p.R));
+			columns = new HTuple(points.Select(p => (double)p.C));
 		}
 	}
 }
