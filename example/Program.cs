@@ -55,7 +55,7 @@ namespace Cytatec.ZLocator.Example
 				Console.WriteLine("  " + Describe(item));
 			}
 
-			TuningParameter[] hidden = algorithm.TuningParameters.Parameters.Where(p => !p.Visible).Distinct().ToArray();
+			TuningParameter[] hidden = algorithm.TuningParameters.Parameters.Where(p => !p.Visible).ToArray();
 			algorithm.TuningParameters.WarpageCompensationEnabled.Value = true;
 			Console.WriteLine("Warpage compensation on; now visible: " + string.Join(", ", hidden.Where(p => p.Visible).Select(p => p.Name)));
 			algorithm.TuningParameters.WarpageDebug.Value = true;

@@ -84,9 +84,10 @@ namespace Cytatec.ZLocator
                 BallMinCircularity,
                 RemoveTouchingROI,
                 ApproxPinCenter,
-                WarpageFlexibility,
+                WarpageDebug,
                 WarpageCompensationEnabled,
                 WarpageFlexibility,
+                WarpageTolerance,
                 WarpageMode
             };
 

@@ -293,9 +293,13 @@ namespace Cytatec.ZLocator
 						{
 							HOperatorSet.ConcatObj(ho_disturbingRegions, ho_ConnectedRegions[j], out ho_disturbingRegions);
 						}
+						ho_IR.Dispose();
 					}
 					HOperatorSet.Union1(ho_disturbingRegions, out ho_disturbingRegions);
 					HOperatorSet.Difference(ball, ho_disturbingRegions, out ball);
+					ho_RoiBoundary.Dispose();
+					ho_ConnectedRegions.Dispose();
+					ho_disturbingRegions.Dispose();
 				}
 
 				if (base.TuningParameters.BallOpening.Value > 0)
@@ -340,6 +344,7 @@ namespace Cytatec.ZLocator
 				ho_ImageReduced.Dispose();
 				// Clip the dilated ball back to the ROI and again keep the largest piece.
 				HOperatorSet.Intersection(roi, ball, out ho_ImageReduced);
+				ho_ImageMean.Dispose();
 				HOperatorSet.Connection(ho_ImageReduced, out ho_ImageMean);
 				ball.Dispose();
 				HOperatorSet.SelectShapeStd(ho_ImageMean, out ball, "max_area", 100);
@@ -431,6 +436,7 @@ namespace Cytatec.ZLocator
 			{
 				HOperatorSet.GenEmptyRegion(out hObject2);
 				int num2 = base.ExchangeData.InspectionItems.Count();
+				rois?.ToList().ForEach(r => r?.Dispose());
 				rois = new HObject[num2];
 				HTuple[] array = new HTuple[num2];
 				HTuple[] array2 = new HTuple[num2];
@@ -466,6 +472,7 @@ namespace Cytatec.ZLocator
 				// Searches slices within ±ToleranceNumSlicesFindAnchor of the start. Slices
 				// outside the volume are skipped but keep an empty region so the indexing stays
 				// aligned.
+				BallSliceRegions?.ToList().ForEach(r => r?.Dispose());
 				BallSliceRegions = new HObject[zEnd - zStart];
 				for (int k = zStart; k < zEnd; k++)
 				{
@@ -484,13 +491,15 @@ namespace Cytatec.ZLocator
 									HOperatorSet.GetRegionPoints(ball, out HTuple GRow, out HTuple GColumn);
 									// Counts a slice for a joint only when the ball has points;
 									// that slice index is recorded once per hit.
-									if (GRow.Length > 0 && GRow.D > 0.0)
+									if (GRow.Length > 0 && GRow.D >= 0.0)
 									{
 										array5[l].AddRange(GColumn.ToIArr());
 										array6[l].AddRange(GRow.ToIArr());
 										array7[l].Add(k);
 										HOperatorSet.ConcatObj(BallSliceRegions[k - zStart], ball, out BallSliceRegions[k - zStart]);
 									}
+									ball.Dispose();
+									localImg.Dispose();
 								}
 								if (hObject != null)
 								{

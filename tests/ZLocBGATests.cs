@@ -42,6 +42,7 @@ public class ZLocBGATests
 	{
 		ZLocBGATuningParameters_1_0 p = Program.CreateAlgorithm().TuningParameters;
 		TuningParameter[] warpage = { p.WarpageDebug, p.WarpageFlexibility, p.WarpageTolerance, p.WarpageMode };
+		Assert.All(warpage, w => Assert.Single(p.Parameters, x => x == w));
 		Assert.All(warpage, w => Assert.False(w.Visible));
 		p.WarpageCompensationEnabled.Value = true;
 		Assert.All(warpage, w => Assert.True(w.Visible));
