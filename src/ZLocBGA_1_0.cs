@@ -267,7 +267,7 @@ namespace Cytatec.ZLocator
 				if (base.TuningParameters.BallFilter.Value > base.TuningParameters.BallFilter.MinValue)
 				{
 					ho_ImageMean.Dispose();
-					HOperatorSet.MeanImage(localImg, out ho_ImageMean, (double)base.TuningParameters.BallFilter.Value, (double)base.TuningParameters.BallFilter.Value);
+					HOperatorSet.MeanImage(localImg, out ho_ImageMean, base.TuningParameters.BallFilter.Value, base.TuningParameters.BallFilter.Value);
 
 					HOperatorSet.DynThreshold(localImg, ho_ImageMean, out ho_ImageReduced, t, "dark");
 				}
@@ -288,8 +288,8 @@ namespace Cytatec.ZLocator
 						// A component counts as touching when it shares more than one pixel with
 						// the inner ROI boundary; such components are removed.
 						HOperatorSet.Intersection(ho_ConnectedRegions[j], ho_RoiBoundary, out HObject ho_IR);
-						HOperatorSet.AreaCenter(ho_IR, out HTuple hv_B, out HTuple hv_C, out HTuple hv_Holes);
-						if (hv_B.Length > 0 && hv_B.D > 1.0)
+						HOperatorSet.AreaCenter(ho_IR, out HTuple hv_Area, out HTuple hv_Row, out HTuple hv_Column);
+						if (hv_Area.Length > 0 && hv_Area.D > 1.0)
 						{
 							HOperatorSet.ConcatObj(ho_disturbingRegions, ho_ConnectedRegions[j], out ho_disturbingRegions);
 						}
@@ -307,7 +307,7 @@ namespace Cytatec.ZLocator
 					ho_ImageReduced.Dispose();
 					ho_ImageReduced = ball.CopyObj(1, -1);
 					ball.Dispose();
-					HOperatorSet.OpeningCircle(ho_ImageReduced, out ball, (double)base.TuningParameters.BallOpening.Value);
+					HOperatorSet.OpeningCircle(ho_ImageReduced, out ball, base.TuningParameters.BallOpening.Value);
 				}
 				ho_ImageReduced.Dispose();
 				HOperatorSet.Connection(ball, out ho_ImageReduced);
@@ -316,18 +316,18 @@ namespace Cytatec.ZLocator
 					// The area limits scale with the first joint's ROI size. BallMinArea is a
 					// percent of size², and the upper limit is 4 * size². With an empty item list,
 					// ElementAt throws.
-					double num = (double)Math.Max(base.ExchangeData.InspectionItems.ElementAt(0).ROI.Bounds.Width, base.ExchangeData.InspectionItems.ElementAt(0).ROI.Bounds.Height);
+					double roiSize = Math.Max(base.ExchangeData.InspectionItems.ElementAt(0).ROI.Bounds.Width, base.ExchangeData.InspectionItems.ElementAt(0).ROI.Bounds.Height);
 					HOperatorSet.SelectShape(ho_ImageReduced, out ho_ImageReduced, new string[2]
 					{
 						"area",
 						"circularity"
 					}, "and", new double[2]
 					{
-						base.TuningParameters.BallMinArea.Value * num * num / 100.0,
+						base.TuningParameters.BallMinArea.Value * roiSize * roiSize / 100.0,
 						base.TuningParameters.BallMinCircularity.Value
 					}, new double[2]
 					{
-						4.0 * num * num,
+						4.0 * roiSize * roiSize,
 						1.0
 					});
 				}
@@ -337,7 +337,7 @@ namespace Cytatec.ZLocator
 				if (base.TuningParameters.BallDil.Value > 0.0)
 				{
 					ho_ImageReduced.Dispose();
-					HOperatorSet.DilationCircle(ball, out ho_ImageReduced, (double)base.TuningParameters.BallDil.Value);
+					HOperatorSet.DilationCircle(ball, out ho_ImageReduced, base.TuningParameters.BallDil.Value);
 					ball.Dispose();
 					ball = ho_ImageReduced.CopyObj(1, 1);
 				}
