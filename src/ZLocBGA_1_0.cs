@@ -192,8 +192,8 @@ namespace Cytatec.ZLocator
 					zmap = null;
 				}
 				// At least a 2x2 tile grid; each tile takes the fitted Z at its center.
-				int num2 = Math.Max(2, base.TuningParameters.WarpageFlexibility.Value);
-				frame = GetDewarpedFrame(num2, num2, (System.Windows.Point p) => (int)Math.Round(zmap?.ComputeValue(new PointD(p.X, p.Y)) ?? (double)offset));
+				int tiles = Math.Max(2, base.TuningParameters.WarpageFlexibility.Value);
+				frame = GetDewarpedFrame(tiles, tiles, p => (int)Math.Round(zmap?.ComputeValue(new PointD(p.X, p.Y)) ?? offset));
 			}
 
 			// Physical Z of the anchor slice with the volume center as 0 and the sign inverted.
@@ -356,25 +356,24 @@ namespace Cytatec.ZLocator
 
 		private Frame GetDewarpedFrame(int rows, int cols, Func<System.Windows.Point, int> zmap)
 		{
-			// Despite the names, voiH divides XSize by cols and voiW divides YSize by rows. rows
-			// and cols are then recomputed from the integer tile sizes so that the leftover pixels
-			// go into the last tile.
-			int voiH = base.ExchangeData.Volume.XSize / cols;
-			int voiW = base.ExchangeData.Volume.YSize / rows;
-			rows = base.ExchangeData.Volume.XSize / voiH;
-			cols = base.ExchangeData.Volume.YSize / voiW;
+			// The tile counts are recomputed from the integer tile sizes, rows from XSize and cols
+			// from YSize, so that the leftover pixels go into the last tile.
+			int tileWidth = base.ExchangeData.Volume.XSize / cols;
+			int tileHeight = base.ExchangeData.Volume.YSize / rows;
+			rows = base.ExchangeData.Volume.XSize / tileWidth;
+			cols = base.ExchangeData.Volume.YSize / tileHeight;
 			Frame frame = null;
 
-			List<ValueTuple<CRegion, int>> roiList = new List<ValueTuple<CRegion, int>>();
-			for (int rCount = 0; rCount < cols; rCount++)
+			List<(CRegion, int)> roiList = new List<(CRegion, int)>();
+			for (int col = 0; col < cols; col++)
 			{
-				for (int cCount = 0; cCount < rows; cCount++)
+				for (int row = 0; row < rows; row++)
 				{
-					CRegion roi = new CRegion(rCount * voiH, cCount * voiW, (rCount == cols - 1) ? (voiH + base.ExchangeData.Volume.XSize % cols) : voiH, (cCount == rows - 1) ? (voiW + base.ExchangeData.Volume.YSize % rows) : voiW);
+					CRegion roi = new CRegion(col * tileWidth, row * tileHeight, (col == cols - 1) ? (tileWidth + base.ExchangeData.Volume.XSize % cols) : tileWidth, (row == rows - 1) ? (tileHeight + base.ExchangeData.Volume.YSize % rows) : tileHeight);
 					// Tile center is passed with Y flipped to match the flipped coordinates the
 					// fit was built from.
 					int zOfs = zmap(new System.Windows.Point(roi.Center.X, base.ExchangeData.Volume.YSize - 1 - roi.Center.Y));
-					roiList.Add(new ValueTuple<CRegion, int>(roi, zOfs));
+					roiList.Add((roi, zOfs));
 				}
 			}
 
@@ -383,9 +382,9 @@ namespace Cytatec.ZLocator
 			foreach (var roigrp in from r in roiList
 									group r by r.Item2)
 			{
-				using (Frame f = base.ExchangeData.Volume.GetSlices(new System.Windows.Media.Media3D.Rect3D(0.0, 0.0, Math.Min(base.ExchangeData.Volume.ZSize - 1, Math.Max(0, roigrp.Key)), base.ExchangeData.Volume.XSize, base.ExchangeData.Volume.YSize, 1.0), Quaternion.Identity, CancellationToken.None).FirstOrDefault())
+				using (Frame f = base.ExchangeData.Volume.GetSlices(new Rect3D(0.0, 0.0, Math.Min(base.ExchangeData.Volume.ZSize - 1, Math.Max(0, roigrp.Key)), base.ExchangeData.Volume.XSize, base.ExchangeData.Volume.YSize, 1.0), Quaternion.Identity, CancellationToken.None).FirstOrDefault())
 				{
-					foreach (CRegion r2 in roigrp.Select((ValueTuple<CRegion, int> r) => r.Item1))
+					foreach (CRegion tile in roigrp.Select(r => r.Item1))
 					{
 						if (frame == null && f != null)
 						{
@@ -394,21 +393,21 @@ namespace Cytatec.ZLocator
 							frame = Frame.CreateFromCommonImage(f.CreateNew(), isStolenBuf: false);
 							frame.Infos.CopyFrom(f.Infos);
 						}
-						ICommonImage image2 = f?.CreateROI(r2);
-						ICommonImage commonImage = frame?.CreateROI(r2);
+						ICommonImage source = f?.CreateROI(tile);
+						ICommonImage target = frame?.CreateROI(tile);
 						if (base.TuningParameters.WarpageDebug.Value)
 						{
 							// Debug mode fills each tile with its slice index instead of image
 							// data, to show the warp map.
-							commonImage.Set(roigrp.Key);
+							target.Set(roigrp.Key);
 						}
-						else if (image2 != null && commonImage != null)
+						else if (source != null && target != null)
 						{
-							image2.Copy(commonImage);
+							source.Copy(target);
 						}
-						else if (commonImage != null)
+						else if (target != null)
 						{
-							commonImage.SetZero();
+							target.SetZero();
 						}
 					}
 				}
