@@ -34,7 +34,7 @@ namespace Cytatec.ZLocator
 
 		private HObject[] rois;
 
-		private Cytatec.GraphicsProcessing.Geometry.PointD[] centersXY;
+		private PointD[] centersXY;
 
 		private int zStart = -1;
 		private int zEnd = -1;
@@ -425,106 +425,106 @@ namespace Cytatec.ZLocator
 		private void FindZMapData(int startSliceIndex, out double[] centersZ, out int bestZMatch)
 		{
 			bestZMatch = startSliceIndex;
-			int num = base.TuningParameters.ToleranceNumSlicesFindAnchor.Value;
-			zStart = bestZMatch - num;
-			zEnd = bestZMatch + num;
-			HObject hObject = null;
-			HObject hObject2 = null;
+			int tolerance = base.TuningParameters.ToleranceNumSlicesFindAnchor.Value;
+			zStart = bestZMatch - tolerance;
+			zEnd = bestZMatch + tolerance;
+			HObject sliceImage = null;
+			HObject roiUnion = null;
 
 			try
 			{
-				HOperatorSet.GenEmptyRegion(out hObject2);
-				int num2 = base.ExchangeData.InspectionItems.Count();
+				HOperatorSet.GenEmptyRegion(out roiUnion);
+				int jointCount = base.ExchangeData.InspectionItems.Count();
 				rois?.ToList().ForEach(r => r?.Dispose());
-				rois = new HObject[num2];
-				HTuple[] array = new HTuple[num2];
-				HTuple[] array2 = new HTuple[num2];
-				HTuple[] array3 = new HTuple[num2];
-				HTuple[] array4 = new HTuple[num2];
-				for (int i = 0; i < num2; i++)
+				rois = new HObject[jointCount];
+				HTuple[] tops = new HTuple[jointCount];
+				HTuple[] lefts = new HTuple[jointCount];
+				HTuple[] bottoms = new HTuple[jointCount];
+				HTuple[] rights = new HTuple[jointCount];
+				for (int i = 0; i < jointCount; i++)
 				{
-					IFrameInspectionItem frameInspectionItem = base.ExchangeData.InspectionItems.ElementAt(i);
+					IFrameInspectionItem item = base.ExchangeData.InspectionItems.ElementAt(i);
 					// Joint contours are scaled by JointSize about their location, then boxed. The
 					// search bounds are clamped to the image, but the ROI rectangle itself is not
 					// clamped.
-					System.Drawing.RectangleF rectangleF = RectTools.CreateEnclosing(WidenContour(frameInspectionItem, TuningParameters.JointSize.Value).Select((Cytatec.GraphicsProcessing.Geometry.PointD p) => new System.Drawing.PointF((float)p.X, (float)p.Y)).ToArray());
-					array[i] = (double)((rectangleF.Top >= 0f) ? rectangleF.Top : 0f);
-					array2[i] = (double)((rectangleF.Left >= 0f) ? rectangleF.Left : 0f);
-					array3[i] = (double)((rectangleF.Bottom < (float)base.ExchangeData.Volume.YSize) ? rectangleF.Bottom : ((float)base.ExchangeData.Volume.YSize - 1f));
-					array4[i] = (double)((rectangleF.Right < (float)base.ExchangeData.Volume.XSize) ? rectangleF.Right : ((float)base.ExchangeData.Volume.XSize - 1f));
-					HOperatorSet.GenRectangle1(out HObject hObject3, rectangleF.Top, rectangleF.Left, rectangleF.Bottom, rectangleF.Right);
-					rois[i] = hObject3.CopyObj(1, -1);
-					HOperatorSet.Union2(hObject2, hObject3, out HObject out4);
-					hObject2.Dispose();
-					hObject2 = out4;
-					hObject3.Dispose();
+					RectangleF box = RectTools.CreateEnclosing(WidenContour(item, TuningParameters.JointSize.Value).Select(p => new PointF((float)p.X, (float)p.Y)).ToArray());
+					tops[i] = (double)((box.Top >= 0f) ? box.Top : 0f);
+					lefts[i] = (double)((box.Left >= 0f) ? box.Left : 0f);
+					bottoms[i] = (double)((box.Bottom < base.ExchangeData.Volume.YSize) ? box.Bottom : (base.ExchangeData.Volume.YSize - 1f));
+					rights[i] = (double)((box.Right < base.ExchangeData.Volume.XSize) ? box.Right : (base.ExchangeData.Volume.XSize - 1f));
+					HOperatorSet.GenRectangle1(out HObject rectangle, box.Top, box.Left, box.Bottom, box.Right);
+					rois[i] = rectangle.CopyObj(1, -1);
+					HOperatorSet.Union2(roiUnion, rectangle, out HObject union);
+					roiUnion.Dispose();
+					roiUnion = union;
+					rectangle.Dispose();
 				}
-				List<int>[] array5 = new List<int>[num2];
-				List<int>[] array6 = new List<int>[num2];
-				List<int>[] array7 = new List<int>[num2];
-				for (int j = 0; j < num2; j++)
+				List<int>[] ballColumns = new List<int>[jointCount];
+				List<int>[] ballRows = new List<int>[jointCount];
+				List<int>[] ballSlices = new List<int>[jointCount];
+				for (int j = 0; j < jointCount; j++)
 				{
-					array5[j] = new List<int>();
-					array6[j] = new List<int>();
-					array7[j] = new List<int>();
+					ballColumns[j] = new List<int>();
+					ballRows[j] = new List<int>();
+					ballSlices[j] = new List<int>();
 				}
 				// Searches slices within ±ToleranceNumSlicesFindAnchor of the start. Slices
 				// outside the volume are skipped but keep an empty region so the indexing stays
 				// aligned.
 				BallSliceRegions?.ToList().ForEach(r => r?.Dispose());
 				BallSliceRegions = new HObject[zEnd - zStart];
-				for (int k = zStart; k < zEnd; k++)
+				for (int z = zStart; z < zEnd; z++)
 				{
-					HOperatorSet.GenEmptyObj(out BallSliceRegions[k - zStart]);
+					HOperatorSet.GenEmptyObj(out BallSliceRegions[z - zStart]);
 					base.ExchangeData.CancellationToken.ThrowIfCancellationRequested();
-					if (0 <= k && k < base.ExchangeData.Volume.ZSize)
+					if (0 <= z && z < base.ExchangeData.Volume.ZSize)
 					{
-						using (Frame frame = base.ExchangeData.Volume.GetSlices(new Rect3D(0.0, 0.0, k, base.ExchangeData.Volume.XSize, base.ExchangeData.Volume.YSize, 1.0), Quaternion.Identity, base.ExchangeData.CancellationToken).FirstOrDefault())
+						using (Frame frame = base.ExchangeData.Volume.GetSlices(new Rect3D(0.0, 0.0, z, base.ExchangeData.Volume.XSize, base.ExchangeData.Volume.YSize, 1.0), Quaternion.Identity, base.ExchangeData.CancellationToken).FirstOrDefault())
 						{
 							if (frame != null)
 							{
-								hObject = frame.ToHObject(copyData: false);
-								for (int l = 0; l < num2; l++)
+								sliceImage = frame.ToHObject(copyData: false);
+								for (int i = 0; i < jointCount; i++)
 								{
-									FindBall(array[l], array2[l], array3[l], array4[l], rois[l], hObject, out HObject ball, out HObject localImg);
+									FindBall(tops[i], lefts[i], bottoms[i], rights[i], rois[i], sliceImage, out HObject ball, out HObject localImg);
 									HOperatorSet.GetRegionPoints(ball, out HTuple GRow, out HTuple GColumn);
 									// Counts a slice for a joint only when the ball has points;
 									// that slice index is recorded once per hit.
 									if (GRow.Length > 0 && GRow.D >= 0.0)
 									{
-										array5[l].AddRange(GColumn.ToIArr());
-										array6[l].AddRange(GRow.ToIArr());
-										array7[l].Add(k);
-										HOperatorSet.ConcatObj(BallSliceRegions[k - zStart], ball, out BallSliceRegions[k - zStart]);
+										ballColumns[i].AddRange(GColumn.ToIArr());
+										ballRows[i].AddRange(GRow.ToIArr());
+										ballSlices[i].Add(z);
+										HOperatorSet.ConcatObj(BallSliceRegions[z - zStart], ball, out BallSliceRegions[z - zStart]);
 									}
 									ball.Dispose();
 									localImg.Dispose();
 								}
-								if (hObject != null)
+								if (sliceImage != null)
 								{
-									hObject.Dispose();
+									sliceImage.Dispose();
 								}
 							}
 						}
 					}
 				}
-				centersXY = new Cytatec.GraphicsProcessing.Geometry.PointD[num2];
-				centersZ = new double[num2];
+				centersXY = new PointD[jointCount];
+				centersZ = new double[jointCount];
 				int yHeight = base.ExchangeData.Volume.YSize;
-				for (int m = 0; m < num2; m++)
+				for (int m = 0; m < jointCount; m++)
 				{
-					if (array5[m].Count > 0)
+					if (ballColumns[m].Count > 0)
 					{
-						array5[m].Sort();
+						ballColumns[m].Sort();
 
 						// The median column and median row are taken separately; both use the X
 						// count, since the two lists grow together. The median hit slice becomes
 						// the joint's Z.
-						centersXY[m].X = array5[m].ElementAt(array5[m].Count / 2);
-						array6[m].Sort();
-						centersXY[m].Y = yHeight - 1 - array6[m].ElementAt(array5[m].Count / 2);
+						centersXY[m].X = ballColumns[m].ElementAt(ballColumns[m].Count / 2);
+						ballRows[m].Sort();
+						centersXY[m].Y = yHeight - 1 - ballRows[m].ElementAt(ballColumns[m].Count / 2);
 
-						centersZ[m] = array7[m].ElementAt(array7[m].Count / 2);
+						centersZ[m] = ballSlices[m].ElementAt(ballSlices[m].Count / 2);
 
 
 					}
@@ -532,7 +532,7 @@ namespace Cytatec.ZLocator
 					{
 						System.Windows.Rect bounds = base.ExchangeData.InspectionItems.ElementAt(m).ROI.Bounds;
 						centersXY[m].X = bounds.Left + bounds.Width / 2.0;
-						centersXY[m].Y = (double)yHeight - 1.0 - (bounds.Top + bounds.Height / 2.0);
+						centersXY[m].Y = yHeight - 1.0 - (bounds.Top + bounds.Height / 2.0);
 
 						// -1 marks a joint whose ball was never found. Its XY falls back to the
 						// ROI center.
@@ -540,32 +540,29 @@ namespace Cytatec.ZLocator
 					}
 				}
 
-				List<double> list2 = centersZ.ToList();
-				list2.RemoveAll(delegate (double z)
+				List<double> foundZ = centersZ.ToList();
+				foundZ.RemoveAll(z => z == -1.0);
+				if (foundZ.Count > 0)
 				{
-					return z == -1.0;
-				});
-				if (list2.Count > 0)
-				{
-					list2.Sort();
+					foundZ.Sort();
 					// The anchor is the median Z over joints that were found.
-					bestZMatch = (int)list2.ElementAt(list2.Count / 2);
-					double num3 = 0.0;
+					bestZMatch = (int)foundZ.ElementAt(foundZ.Count / 2);
+					double halfExtent = 0.0;
 					if (base.ExchangeData.Volume.XSize > base.ExchangeData.Volume.YSize)
 					{
-						num3 = (double)base.ExchangeData.Volume.XSize * base.ExchangeData.Volume.VoxelSize.X / 2.0;
+						halfExtent = base.ExchangeData.Volume.XSize * base.ExchangeData.Volume.VoxelSize.X / 2.0;
 					}
 					else
 					{
-						num3 = (double)base.ExchangeData.Volume.YSize * base.ExchangeData.Volume.VoxelSize.Y / 2.0;
+						halfExtent = base.ExchangeData.Volume.YSize * base.ExchangeData.Volume.VoxelSize.Y / 2.0;
 					}
 					// Allowed deviation from the anchor in slices: half the larger lateral extent
 					// times tan(2°). Example: 20 mm half-width and 0.01 mm voxels give round(20 *
 					// 0.0349 / 0.01) = 70. Outliers and missing joints are snapped to the anchor.
-					double num4 = Math.Round(num3 * Math.Tan(0.034906585039886591) / base.ExchangeData.Volume.VoxelSize.Z);
-					for (int n = 0; n < num2; n++)
+					double maxDeviation = Math.Round(halfExtent * Math.Tan(0.034906585039886591) / base.ExchangeData.Volume.VoxelSize.Z);
+					for (int n = 0; n < jointCount; n++)
 					{
-						if (Math.Abs(centersZ[n] - (double)bestZMatch) > num4 || centersZ[n] == -1.0)
+						if (Math.Abs(centersZ[n] - bestZMatch) > maxDeviation || centersZ[n] == -1.0)
 						{
 							centersZ[n] = bestZMatch;
 						}
@@ -574,7 +571,7 @@ namespace Cytatec.ZLocator
 				else
 				{
 					// If no ball was found anywhere, all joints use the start slice.
-					for (int n = 0; n < num2; n++)
+					for (int n = 0; n < jointCount; n++)
 					{
 						centersZ[n] = bestZMatch;
 					}
@@ -586,13 +583,13 @@ namespace Cytatec.ZLocator
 			}
 			finally
 			{
-				if (hObject != null)
+				if (sliceImage != null)
 				{
-					hObject.Dispose();
+					sliceImage.Dispose();
 				}
-				if (hObject2 != null)
+				if (roiUnion != null)
 				{
-					hObject2.Dispose();
+					roiUnion.Dispose();
 				}
 			}
 		}
