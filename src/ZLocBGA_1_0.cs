@@ -62,13 +62,13 @@ namespace Cytatec.ZLocator
 					base.TuningParameters.ToleranceNumSlicesFindAnchor,
 					base.TuningParameters.ApproxPinCenter
 
-				}, new Func<Frame, IRenderingItem[]>(GetFindAnchorOverlay)),
+				}, GetFindAnchorOverlay),
 
 				new TuningStep(this, "Warpage compensation", new TuningParameter[3] {
 
 					base.TuningParameters.WarpageFlexibility,
 					base.TuningParameters.WarpageMode,
-					base.TuningParameters.WarpageCompensationEnabled }, new TuningOverlaysGenerator(() => EmptyOverlays))
+					base.TuningParameters.WarpageCompensationEnabled }, () => EmptyOverlays)
 			};
 		}
 
@@ -80,7 +80,7 @@ namespace Cytatec.ZLocator
 			{
 				// Converts the frame's physical CenterZ back to a slice index. It is the inverse
 				// of the CenterZ formula in ExecuteCore.
-				int sliceAt = (int)(base.ExchangeData.Volume.ZSize - f.Infos.CenterZ / base.ExchangeData.Volume.VoxelSize.Z - ((double)base.ExchangeData.Volume.ZSize - 1.0) / 2.0 - 1.0);
+				int sliceAt = (int)(base.ExchangeData.Volume.ZSize - f.Infos.CenterZ / base.ExchangeData.Volume.VoxelSize.Z - (base.ExchangeData.Volume.ZSize - 1.0) / 2.0 - 1.0);
 
 				if (sliceAt >= zStart && sliceAt < zEnd && f.Infos.Items.Count == 6)
 				{
@@ -106,13 +106,13 @@ namespace Cytatec.ZLocator
 					if (sliceAt == offset)
 					{
 						Font font = new Font(Control.DefaultFont.FontFamily, 36f);
-						list.Add(new TextMarker($"{ "Most Centered Slice" }", new PointF(15f, 30f), font, Color.Green));
+						list.Add(new TextMarker("Most Centered Slice", new PointF(15f, 30f), font, Color.Green));
 					}
 
-					if (sliceAt == (int)((double)base.ExchangeData.Volume.ZSize / 2.0 - base.ExchangeData.Reference.Distance / base.ExchangeData.Volume.VoxelSize.Z) - TuningParameters.ApproxPinCenter.Value)
+					if (sliceAt == (int)(base.ExchangeData.Volume.ZSize / 2.0 - base.ExchangeData.Reference.Distance / base.ExchangeData.Volume.VoxelSize.Z) - TuningParameters.ApproxPinCenter.Value)
 					{
 						var font = new Font(Control.DefaultFont.FontFamily, 36f);
-						list.Add(new TextMarker($"{ "System/User Reference Slice" }", new PointF(15f, 80f), font, Color.Green));
+						list.Add(new TextMarker("System/User Reference Slice", new PointF(15f, 80f), font, Color.Green));
 					}
 
 				}
@@ -137,7 +137,7 @@ namespace Cytatec.ZLocator
 			// Starting guess for the anchor slice: the volume middle minus the reference distance
 			// in slices, minus the ApproxPinCenter shift. GetFindAnchorOverlay repeats this
 			// formula to label the reference slice, so keep both in step.
-			offset = (int)((double)base.ExchangeData.Volume.ZSize / 2.0 - base.ExchangeData.Reference.Distance / base.ExchangeData.Volume.VoxelSize.Z) - base.TuningParameters.ApproxPinCenter.Value;
+			offset = (int)(base.ExchangeData.Volume.ZSize / 2.0 - base.ExchangeData.Reference.Distance / base.ExchangeData.Volume.VoxelSize.Z) - base.TuningParameters.ApproxPinCenter.Value;
 
 			FindZMapData(offset, out double[] centersZ, out int bestZOffs);
 
@@ -160,7 +160,7 @@ namespace Cytatec.ZLocator
 					{
 						// Second-degree surface with 6 terms: x², y², xy, x, y and 1. At least 6
 						// joints are needed to determine it.
-						zmap = new PolynomFit<PointD>(centersXY, centersZ, (PointD p) => p.X * p.X, (PointD p) => p.Y * p.Y, (PointD p) => p.X * p.Y, (PointD p) => p.X, (PointD p) => p.Y, (PointD p) => 1.0);
+						zmap = new PolynomFit<PointD>(centersXY, centersZ, p => p.X * p.X, p => p.Y * p.Y, p => p.X * p.Y, p => p.X, p => p.Y, p => 1.0);
 					}
 					else
 					{
@@ -177,7 +177,7 @@ namespace Cytatec.ZLocator
 						base.TuningParameters.WarpageMode.ValidationResult = new TuningParameter.Validation(TuningParameter.Validation.HighlightMode.Error, "A minimum number of 3 joints is required!");
 					}
 
-					zmap = new PolynomFit<PointD>(centersXY, centersZ, (PointD p) => p.X, (PointD p) => p.Y, (PointD p) => 1.0);
+					zmap = new PolynomFit<PointD>(centersXY, centersZ, p => p.X, p => p.Y, p => 1.0);
 				}
 
 				try
@@ -198,7 +198,7 @@ namespace Cytatec.ZLocator
 
 			// Physical Z of the anchor slice with the volume center as 0 and the sign inverted.
 			// Example: ZSize 101, offset 40, voxel Z 0.01 gives -(40 - 50) * 0.01 = 0.1.
-			frame.Infos.CenterZ = -((double)offset - ((double)base.ExchangeData.Volume.ZSize - 1.0) / 2.0) * base.ExchangeData.Volume.VoxelSize.Z;
+			frame.Infos.CenterZ = -(offset - (base.ExchangeData.Volume.ZSize - 1.0) / 2.0) * base.ExchangeData.Volume.VoxelSize.Z;
 
 			AddVOI(centersXY, centersZ);
 			base.ExchangeData.OnSliceReady(frame);
@@ -419,7 +419,7 @@ namespace Cytatec.ZLocator
 		{
 			Matrix m = Matrix.Identity;
 			m.ScaleAtPrepend(factor, factor, item.Location.X, item.Location.Y);
-			return new PolygoneContour(item.ROI.Select((Cytatec.GraphicsProcessing.Geometry.PointD p) => m.Transform(new System.Windows.Point(p.X, p.Y))));
+			return new PolygoneContour(item.ROI.Select(p => m.Transform(new System.Windows.Point(p.X, p.Y))));
 		}
 
 		private void FindZMapData(int startSliceIndex, out double[] centersZ, out int bestZMatch)
