@@ -261,7 +261,7 @@ namespace Cytatec.ZLocator
 
 				// BallThresh is a fraction of the 16-bit range; for example 0.3 gives about 19660
 				// gray levels. Balls are dark, so both branches select the dark pixels.
-				double t = 65535.0 * base.TuningParameters.BallThresh.Value;
+				double t = ushort.MaxValue * base.TuningParameters.BallThresh.Value;
 				ho_ImageReduced.Dispose();
 
 				if (base.TuningParameters.BallFilter.Value > base.TuningParameters.BallFilter.MinValue)
